@@ -113,8 +113,10 @@ namespace Evvovik.LoggingForwarderService
                     {
                         _isStarted = true;
 
+                        SendMessage(_config, loggingForwarderManager, "LFS started");
+
                         // blocks and waits, until process will be killed.
-                        host.Run(serverCts.Token);
+                        host.RunAsync(serverCts.Token).GetAwaiter().GetResult();
                         _isStarted = false;
                     }
                     else
@@ -140,11 +142,9 @@ namespace Evvovik.LoggingForwarderService
 
                             _isStarted = true;
 
-                            // Sent only in the registering branch; the branch without registration
-                            // runs without the startup message.
                             SendMessage(_config, loggingForwarderManager, "LFS started");
 
-                            host.Run(serverCts.Token);
+                            host.RunAsync(serverCts.Token).GetAwaiter().GetResult();
                             _isStarted = false;
                         }
                     }
@@ -201,13 +201,13 @@ namespace Evvovik.LoggingForwarderService
                     // loading a certificate.
                     if (StringComparer.OrdinalIgnoreCase.Equals(_scheme, "https"))
                     {
-                        var filterOptions = new HttpsConnectionFilterOptions
+                        var filterOptions = new HttpsConnectionAdapterOptions
                         {
                             ServerCertificate = GetCertificate(_config),
                             SslProtocols = SslProtocols.Tls11 | SslProtocols.Tls12
                         };
 
-                        options.UseHttps(filterOptions);
+                        options.ConfigureEndpointDefaults(listenOptions => listenOptions.UseHttps(filterOptions));
                     }
                 })
                 .UseStartup<Startup>()

@@ -31,7 +31,7 @@ namespace Evvovik.LoggingForwarderService
     /// <summary>
     /// The startup class holds all setup code for the application.
     /// </summary>
-    public class Startup : StartupBase
+    public class Startup : Evvovik.Hosting.StartupBase
     {
         private const string _DEFAULT_WEB_PATH = "../Evvovik.LoggingForwarderService.Server/wwwroot/";
         private readonly DefaultConfigurationProvider _configProvider;

@@ -1,0 +1,3 @@
+namespace Evvovik.LoggingForwarderService.DTO;
+
+public record LogAndSendResult(bool Success, FilterResult FilterResult, Guid PackageId);
