@@ -28,7 +28,7 @@ public class AzureTests
         using var lfs = new Lfs("http", Azure, "loggingforwarder:azure:storageKeyConfigUrl=http://127.0.0.1:9/",
             "loggingforwarder:senderpolicy:initialRetryInterval=00:00:00", "loggingforwarder:senderpolicy:circuitBreakerInterval=00:00:00");
         var id = lfs.LogAndSend("kept");
-        Assert.Contains("\"state\":\"Failed\"", lfs.Get("UploadProgress?id=" + id));
+        Lfs.Until(() => lfs.Get("UploadProgress?id=" + id).Contains("\"state\":\"Failed\""));
         Assert.Contains("\"state\":\"Aborted\"", lfs.Post("AbortUpload", $"\"{id}\"", "application/json").Content.ReadAsStringAsync().Result);
         Lfs.Until(() => Directory.GetFiles(lfs.Dir, id + ".json", SearchOption.AllDirectories).Length == 0);
         Assert.Contains("\"state\":\"Aborted\"", lfs.Get("UploadProgress?id=" + id));
