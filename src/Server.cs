@@ -78,7 +78,7 @@ namespace Evvovik.LoggingForwarderService
                 // Runs on the thread that cancels the caller's source. The finally makes sure the
                 // host stops even when the shutdown message or the component stop throws, so
                 // host.Run is never left blocking.
-                cancellationTokenSource.Token.Register(() =>
+                using var registration = cancellationTokenSource.Token.Register(() =>
                 {
                     try
                     {
