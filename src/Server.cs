@@ -201,13 +201,13 @@ namespace Evvovik.LoggingForwarderService
                     // loading a certificate.
                     if (StringComparer.OrdinalIgnoreCase.Equals(_scheme, "https"))
                     {
-                        var filterOptions = new HttpsConnectionAdapterOptions
+                        var httpsOptions = new HttpsConnectionAdapterOptions
                         {
                             ServerCertificate = GetCertificate(_config),
                             SslProtocols = SslProtocols.Tls11 | SslProtocols.Tls12
                         };
 
-                        options.ConfigureEndpointDefaults(listenOptions => listenOptions.UseHttps(filterOptions));
+                        options.ConfigureEndpointDefaults(listenOptions => listenOptions.UseHttps(httpsOptions));
                     }
                 })
                 .UseStartup<Startup>()
