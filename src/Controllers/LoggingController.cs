@@ -189,11 +189,11 @@ namespace Evvovik.LoggingForwarderService.Controllers
 
 		private static string GetApiKey(IHeaderDictionary headers, IQueryCollection queryCollection)
 		{
-			if (headers != null && headers.TryGetValue(LoggingForwarderConstants.ApiKeyHttpHeader, out var values) && values.Count == 1)
-				return values[0]?.Trim();
+			if (headers != null && headers.TryGetValue(LoggingForwarderConstants.ApiKeyHttpHeader, out var headerValues) && headerValues.Count == 1)
+				return headerValues[0]?.Trim();
 
-			if (queryCollection != null && queryCollection.TryGetValue(LoggingForwarderConstants.ApiKeyHttpHeader, out var values2) && values2.Count == 1)
-				return values2[0]?.Trim();
+			if (queryCollection != null && queryCollection.TryGetValue(LoggingForwarderConstants.ApiKeyHttpHeader, out var queryValues) && queryValues.Count == 1)
+				return queryValues[0]?.Trim();
 
 			return null;
 		}
